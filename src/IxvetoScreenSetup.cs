@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 internal static class IxvetoScreenSetup
 {
-    private const string Base = "https://downloads.example";
+    private static readonly string Base = Environment.GetEnvironmentVariable("IXVETO_DOWNLOADS") ?? "https://downloads.example";
     private const string PublicKeyXml = "<RSAKeyValue><Modulus>xWHEId1WHwCgrkKoSQu33Q/qLJJ2nIzgEUcaJZfBA/FQvqg2QAGo3CwzEeUihuqdfKWmeEXgJHyWR5DhUKpqxt3gkTALiZdtdZ1yJaV7Ip8RcgPtOxUWRrie9ldEyu9mFJEUBb6XWkIRtj0RKVx0d68uxbYxxjhGLE92c0aDCdwx4BGNbLTYOvkMmT3YHwyF+zU0oF8yCegSHYSRCjdJHYMYEhxyobAule1SGIzpLDZSzkSJryIVinfmY6rDfrQWE0ipomYdK3XV7x5t0kKOjh4Sjn4yUfARd1Oq36oMvoL1dCHOOuOo+3m5r4bwHpZtW1K9jJV7fIbm2IAe2crXz7AmtNklubKHpU7JUKDl8+yVCfqiV1+qCuXilcelYFA0bEJLopIRfZqsE1EZPC+keyT+iD3AFJ2zRoy8098NV98rNTqTY4uj3sRZSDx0sNqsoKGWn/TX6UpYkKYEe9WSVU0qoFCNYXQZF/Qzmpq6JwH7xRFNpR1kmEiEVmg7UePZ</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
     private const string Name = "IxvetoGrading";
     private const string Title = "Ixveto Grading";
