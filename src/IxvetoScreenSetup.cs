@@ -38,12 +38,12 @@ internal static class IxvetoScreenSetup
         // caller which step failed, and 0 means the grant succeeded.
         if (sid == null || !Regex.IsMatch(sid, @"^S-1-(5-21|12-1)(-\d+){4}$")) return 10;
         var user = new SecurityIdentifier(sid);
-        using (RegistryKey hives = Registry.Users.OpenSubKey(sid, true))
+        using (RegistryKey hive = Registry.Users.OpenSubKey(sid, true))
         {
             // The hive is only present while that user's profile is loaded. The launching user is
             // logged on, so it normally is.
-            if (hives == null) return 11;
-            using (RegistryKey k = hives.CreateSubKey(PolicySubKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
+            if (hive == null) return 11;
+            using (RegistryKey k = hive.CreateSubKey(PolicySubKey, RegistryKeyPermissionCheck.ReadWriteSubTree))
             {
                 // Full control is granted to the non-elevated user and inherited by subkeys
                 // (ContainerInherit), so later writes by the unelevated setup and the installed
